@@ -10,6 +10,9 @@ namespace Jalnonia.Bridge;
 /// <summary>API xətası.</summary>
 public sealed class BridgeException : Exception
 {
+    public BridgeException(HttpStatusCode statusCode, string code, string message, string? requestId, TimeSpan? retryAfter)
+        : base(message) => (StatusCode, Code, RequestId, RetryAfter) = (statusCode, code, requestId, retryAfter);
+
     public HttpStatusCode StatusCode { get; }
     /// <summary>Zərfdəki xəta kodu və ya <c>HTTP_&lt;status&gt;</c>.</summary>
     public string Code { get; }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Jalnonia.Bridge;
@@ -61,4 +62,99 @@ public sealed class Assignment
     public string? From { get; set; }
     public string? To { get; set; }
     public OrderRef? Order { get; set; }
+}
+
+public sealed class Employee
+{
+    public string Id { get; set; } = "";
+    public string Fin { get; set; } = "";
+    public string FirstName { get; set; } = "";
+    public string LastName { get; set; } = "";
+    public string? Patronymic { get; set; }
+    public string Status { get; set; } = "";
+    public string? UpdatedAt { get; set; }
+    public List<Assignment> Assignments { get; set; } = new();
+}
+public sealed class EmployeeQuery
+{
+    public string? Status { get; set; }
+    public string? Q { get; set; }
+    public DateTimeOffset? UpdatedSince { get; set; }
+    public int Page { get; set; } = 1;
+    public int PageSize { get; set; } = 100;
+}
+public sealed class EmployeePage
+{
+    public List<Employee> Items { get; set; } = new();
+    public int Total { get; set; }
+}
+/// <summary>Kursordan sonra dəyişən əməkdaşlar; <c>Next</c> növbəti <c>after</c> üçündür.</summary>
+public sealed class ChangesPage
+{
+    public List<Employee> Items { get; set; } = new();
+    public long Next { get; set; }
+}
+public sealed class IngestResult
+{
+    public int Created { get; set; }
+    public int Updated { get; set; }
+}
+
+public sealed class IdentityResult
+{
+    public string Fin { get; set; } = "";
+    public string FirstName { get; set; } = "";
+    public string LastName { get; set; } = "";
+    public string? Patronymic { get; set; }
+    public string? BirthDate { get; set; }
+    public string? DocumentSeries { get; set; }
+    public CacheInfo? Cache { get; set; }
+}
+
+public sealed class SdkSession
+{
+    public string Token { get; set; } = "";
+    public string ExpiresAt { get; set; } = "";
+}
+public sealed class DocTransaction
+{
+    public string TransactionId { get; set; } = "";
+    public string Fin { get; set; } = "";
+    public string State { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string CreatedAt { get; set; } = "";
+    public string? SignedAt { get; set; }
+}
+public sealed class DocQuery
+{
+    public string? Fin { get; set; }
+    public string? State { get; set; }
+    public DateTimeOffset? Since { get; set; }
+    public int Page { get; set; } = 1;
+    public int PageSize { get; set; } = 100;
+}
+public sealed class DocPage
+{
+    public List<DocTransaction> Items { get; set; } = new();
+    public int Total { get; set; }
+}
+
+public sealed class BridgeEvent
+{
+    public long Id { get; set; }
+    public string Topic { get; set; } = "";
+    public string? Subject { get; set; }
+    public JsonElement? Data { get; set; }
+    public string CreatedAt { get; set; } = "";
+}
+public sealed class EventsPage
+{
+    public List<BridgeEvent> Items { get; set; } = new();
+    public long Next { get; set; }
+}
+/// <summary><c>Duplicate</c>: idempotentlik açarı əvvəl görülüb, ilk hadisənin id-si qaytarılıb.</summary>
+public sealed class PublishResult
+{
+    public long Id { get; set; }
+    public bool Duplicate { get; set; }
 }
