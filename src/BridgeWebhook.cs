@@ -46,8 +46,12 @@ public static class BridgeWebhook
             Encoding.ASCII.GetBytes(vHdr.ToLowerInvariant()));
     }
 
+    /// <summary>Oxunmayan (JSON olmayan) gövdədə null qaytarır.</summary>
     public static BridgeEvent? Parse(byte[] body)
-        => JsonSerializer.Deserialize<BridgeEvent>(body, BridgeClient.Json);
+    {
+        try { return JsonSerializer.Deserialize<BridgeEvent>(body, BridgeClient.Json); }
+        catch (JsonException) { return null; }
+    }
 
     private static string ToHex(byte[] b)
     {
