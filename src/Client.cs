@@ -34,18 +34,18 @@ public sealed class BridgeOptions
 public sealed class BridgeClient
 {
     private readonly HttpClient _http;
-    private readonly BridgeOptions _o;
+    private readonly BridgeOptions _options;
 
     public BridgeClient(HttpClient http, BridgeOptions options)
     {
         _http = http ?? throw new ArgumentNullException(nameof(http));
-        _o = options ?? throw new ArgumentNullException(nameof(options));
-        if (string.IsNullOrWhiteSpace(_o.BaseUrl)) throw new ArgumentException("BridgeOptions.BaseUrl yazılmayıb");
-        if (string.IsNullOrWhiteSpace(_o.ApiKey)) throw new ArgumentException("BridgeOptions.ApiKey yazılmayıb");
+        _options = options ?? throw new ArgumentNullException(nameof(options));
+        if (string.IsNullOrWhiteSpace(_options.BaseUrl)) throw new ArgumentException("BridgeOptions.BaseUrl yazılmayıb");
+        if (string.IsNullOrWhiteSpace(_options.ApiKey)) throw new ArgumentException("BridgeOptions.ApiKey yazılmayıb");
         // HttpClient's default timeout is 100 seconds. The option replaces it only while it is
         // still at that value, so a timeout set by the caller or factory is kept. A timeout
         // deliberately set to exactly 100 seconds is replaced as well.
-        if (_http.Timeout == TimeSpan.FromSeconds(100)) _http.Timeout = _o.Timeout;
+        if (_http.Timeout == TimeSpan.FromSeconds(100)) _http.Timeout = _options.Timeout;
     }
 
     /// <summary>IHttpClientFactory-siz sadə kənar (konsol proqramı üçün).</summary>
@@ -176,8 +176,8 @@ public sealed class BridgeClient
         {
             // A new message is built on each attempt because HttpClient refuses to send the same
             // HttpRequestMessage twice.
-            using var req = new HttpRequestMessage(method, _o.BaseUrl.TrimEnd('/') + path);
-            req.Headers.Add("X-Api-Key", _o.ApiKey);
+            using var req = new HttpRequestMessage(method, _options.BaseUrl.TrimEnd('/') + path);
+            req.Headers.Add("X-Api-Key", _options.ApiKey);
             req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             if (body is not null)
                 req.Content = new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json");
@@ -204,7 +204,7 @@ public sealed class BridgeClient
             resp.Dispose();
 
             // Yalnız oxuma GET-ləri təkrarlanır.
-            if (transientStatus && method == HttpMethod.Get && attempt < _o.MaxRetries)
+            if (transientStatus && method == HttpMethod.Get && attempt < _options.MaxRetries)
             {
                 // Backoff uses Retry-After only when it is a delta; a date form leaves Delta null.
                 // Otherwise the wait grows linearly: 2 s after attempt 0, 4 s after attempt 1. It
