@@ -13,14 +13,14 @@ var changes = new List<Employee>();   // ardıcıllıq nömrəsi = indeks + 1
 var events = new List<BridgeEvent>(); // id = indeks + 1
 var keys = new Dictionary<string, long>();
 var fetched = new Dictionary<string, string>();
-var one = new SemaphoreSlim(1);
+var gate = new SemaphoreSlim(1);
 
 app.Use(async (ctx, next) =>
 {
     ctx.Response.Headers["X-Request-Id"] = Guid.NewGuid().ToString("N");
     if (ctx.Request.Headers["X-Api-Key"] != cfg["ApiKey"]) { await Err(401, "UNAUTHORIZED", "API açarı yanlışdır").ExecuteAsync(ctx); return; }
-    await one.WaitAsync();
-    try { await next(ctx); } finally { one.Release(); }
+    await gate.WaitAsync();
+    try { await next(ctx); } finally { gate.Release(); }
 });
 
 app.MapGet("/v1/ping", () => Ok(new PingResult
@@ -29,7 +29,7 @@ app.MapGet("/v1/ping", () => Ok(new PingResult
     Scopes = cfg.GetSection("Scopes").Get<List<string>>() ?? [], ServerTime = Now(),
 }));
 
-app.MapPost("/v1/identity", (FinAsk r) =>
+app.MapPost("/v1/identity", (FinRequest r) =>
 {
     var id = seed.Identities.FirstOrDefault(i => i.Fin == r.Fin && (string.IsNullOrEmpty(r.DocumentSeries) || i.DocumentSeries == r.DocumentSeries));
     if (id is null) return NotFound();
@@ -69,7 +69,7 @@ app.MapGet("/v1/changes", (long after, int limit = 500) =>
     return Ok(new ChangesPage { Items = items, Next = after + items.Count });
 });
 
-app.MapPost("/v1/docs/sessions", (FinAsk r) => string.IsNullOrWhiteSpace(r.Fin) ? Err(400, "BAD_REQUEST", "fin boşdur")
+app.MapPost("/v1/docs/sessions", (FinRequest r) => string.IsNullOrWhiteSpace(r.Fin) ? Err(400, "BAD_REQUEST", "fin boşdur")
     : Ok(new SdkSession { Token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)), ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(10).ToString("o") }));
 
 app.MapGet("/v1/docs/{id}", (string id, string? fin) => Doc(id, fin) is { } d ? Ok(d) : NotFound());
@@ -139,6 +139,6 @@ static byte[] Pdf(DocTransaction d)
 }
 
 record Seed(List<IdentityResult> Identities, List<DocTransaction> Documents);
-record FinAsk(string? Fin, string? DocumentSeries);
+record FinRequest(string? Fin, string? DocumentSeries);
 record Ingest(List<Employee> Items, bool Silent);
 record Publish(string Topic, string? Subject, string? IdempotencyKey, JsonElement? Data);
